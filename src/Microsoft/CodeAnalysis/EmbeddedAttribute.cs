@@ -1,0 +1,7 @@
+namespace Microsoft.CodeAnalysis;
+
+using System;
+
+internal sealed class EmbeddedAttribute : Attribute
+{
+}
