@@ -27,7 +27,7 @@ public sealed class MycoModAttribute : Attribute
 
 public class Menu : MonoBehaviour
 {
-    public static Menu Instance { get; private set; }
+    public static Menu Instance { get; internal set; }
 
     // stand-in only: the setter.
     public bool IsOpen { get; set; }
@@ -106,6 +106,7 @@ internal static class GameStandInReset
     {
         Pigeon.Movement.Player.LocalPlayer = null;
         Online.LobbyID = 0;
+        Menu.Instance = null;
         PlayerInput.Reset();
         Upgrade.Registry.Clear();
         SkinUpgradeProperty.addChance = 0;
