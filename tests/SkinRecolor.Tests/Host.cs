@@ -65,5 +65,31 @@ namespace SkinRecolor.Tests
             StandIn.Reset();
             try { Directory.Delete(Root, true); } catch (IOException) { }
         }
+
+        // Another (remote) player in the scene: one renderer drawn with the scene's skin shader.
+        public Renderer AddRemotePlayer(string name, ulong ownerClientId, ulong userId)
+        {
+            var player = new GameObject(name).AddComponent<Pigeon.Movement.Player>();
+            player.Name = name;
+            player.OwnerClientId = ownerClientId;
+            player.UserID = userId;
+            player.IsSpawned = true;
+            var body = new GameObject(name + " Body");
+            body.transform.SetParent(player.transform);
+            var renderer = body.AddComponent<MeshRenderer>();
+            var material = new Material(Scene.Shader) { name = name + " Skin" };
+            material.SetFloat("_HueShift", Scene.BodyHue);
+            renderer.sharedMaterials = new[] { material };
+            return renderer;
+        }
+
+        // The _HueShift the plug-in wrote to the renderer's property block; null when it wrote none.
+        public static float? HueOf(Renderer renderer)
+        {
+            var block = new MaterialPropertyBlock();
+            renderer.GetPropertyBlock(block);
+            int id = Shader.PropertyToID("_HueShift");
+            return block.HasFloat(id) ? block.GetFloat(id) : null;
+        }
     }
 }
