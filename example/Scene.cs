@@ -90,8 +90,9 @@ namespace SkinRecolor.Example
             scene.Grapple.SkinRenderers = new Renderer[] { scene.AddRenderer<MeshRenderer>(scene.Grapple.gameObject, "Grapple Hook", 1) };
             scene.Player.Gear = new IGear[] { scene.Gun1, scene.Gun2, scene.Grapple };
 
-            // The worn skin: its Hue modifier always rolls, anywhere on the wheel.
+            // The worn skin: a Texture modifier lays its materials, then its Hue modifier always rolls, anywhere on the wheel.
             scene.Skin = new SkinUpgrade { name = "Ember", Name = "Ember", ID = SkinId };
+            scene.Skin.Properties.Add(new SkinUpgradeProperty_Texture());
             scene.Skin.Properties.Add(new SkinUpgradeProperty_Hue { chance = 1f, curve = AnimationCurve.Linear(0f, 0f, 1f, 1f) });
             scene.Player.EquippedSkins.Add(new SkinInstance { seed = 12345, upgradeID = SkinId, instanceID = 1 });
             return scene;
