@@ -144,7 +144,7 @@ namespace SkinRecolor
     /// </summary>
     internal sealed class ColorProfile
     {
-        /// <summary>Wire format version (v5 had per-slot shader values; v6 shares one de-duplicated table).</summary>
+        /// <summary>Wire format version; any other is refused.</summary>
         private const byte FormatVersion = 6;
         /// <summary>The most <see cref="ToBytes"/> can produce: what fits one sync message.</summary>
         public const int MaxBytes = 5919;
