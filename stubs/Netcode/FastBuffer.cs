@@ -25,10 +25,6 @@ namespace Unity.Netcode
             state = new State { Buffer = new byte[size], MaxCapacity = maxSize < size ? size : maxSize };
         }
 
-        public int Capacity => S.Buffer.Length;
-        public int MaxCapacity => S.MaxCapacity;
-        public int Length => S.Position;
-
         // Values are written in memory order, which is little-endian on every platform this runs on.
         public void WriteValueSafe<T>(in T value) where T : unmanaged
         {
@@ -104,9 +100,6 @@ namespace Unity.Netcode
             Buffer.BlockCopy(buffer, offset, copy, 0, length);
             state = new State { Buffer = copy };
         }
-
-        public int Length => S.Buffer.Length;
-        public int Position => S.Position;
 
         public void ReadValueSafe<T>(out T value) where T : unmanaged
         {

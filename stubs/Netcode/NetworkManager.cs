@@ -37,8 +37,6 @@ namespace Unity.Netcode
         public bool IsListening { get; private set; }
         public bool ShutdownInProgress { get; private set; }
         public bool IsServer { get; private set; }
-        public bool IsHost { get; private set; }
-        public bool IsClient { get; private set; }
         public bool IsConnectedClient { get; private set; }
 
         // stand-in only: settable (before StartClient) so the host picks the client's id; ConnectPeer also sets it.
@@ -62,7 +60,7 @@ namespace Unity.Netcode
         public bool StartHost()
         {
             if (IsListening) return false;
-            Begin(server: true, client: true);
+            Begin(server: true);
             LocalClientId = ServerClientId;
             connectedIds.Add(ServerClientId);
             IsConnectedClient = true;
@@ -73,7 +71,7 @@ namespace Unity.Netcode
         public bool StartClient()
         {
             if (IsListening) return false;
-            Begin(server: false, client: true);
+            Begin(server: false);
             return true;
         }
 
@@ -81,8 +79,6 @@ namespace Unity.Netcode
         {
             IsListening = false;
             IsServer = false;
-            IsHost = false;
-            IsClient = false;
             IsConnectedClient = false;
             connectedIds.Clear();
             CustomMessagingManager = null;
@@ -123,13 +119,11 @@ namespace Unity.Netcode
             OnClientDisconnectCallback?.Invoke(clientId);
         }
 
-        private void Begin(bool server, bool client)
+        private void Begin(bool server)
         {
             Singleton = this;
             IsListening = true;
             IsServer = server;
-            IsHost = server && client;
-            IsClient = client;
             IsConnectedClient = false;
             connectedIds.Clear();
             CustomMessagingManager = new CustomMessagingManager();

@@ -190,8 +190,6 @@ namespace UnityEngine
         private Transform parentTransform;
 
         public Transform parent { get => parentTransform; set => SetParent(value); }
-        public int childCount => Children.Count;
-        public Transform GetChild(int index) => Children[index];
 
         public void SetParent(Transform newParent)
         {

@@ -41,22 +41,6 @@ namespace UnityEngine
             pixels[y * width + x] = color;
         }
 
-        // Out-of-range reads wrap (Repeat) or clamp, following wrapMode.
-        public Color GetPixel(int x, int y)
-        {
-            if (wrapMode == TextureWrapMode.Repeat)
-            {
-                x = ((x % width) + width) % width;
-                y = ((y % height) + height) % height;
-            }
-            else
-            {
-                x = Math.Clamp(x, 0, width - 1);
-                y = Math.Clamp(y, 0, height - 1);
-            }
-            return pixels[y * width + x];
-        }
-
         public void SetPixels32(Color32[] colors)
         {
             if (colors == null) throw new ArgumentNullException(nameof(colors));
