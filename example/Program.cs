@@ -43,7 +43,7 @@ namespace SkinRecolor.Example
                         foreach (GuiControl control in StandIn.Controls) Console.WriteLine(control);
                         break;
                     case "click":
-                        if (int.TryParse(arg, out int index)) StandIn.Click(index);
+                        if (int.TryParse(arg, NumberStyles.None, CultureInfo.InvariantCulture, out int index)) StandIn.Click(index);
                         else StandIn.Click(arg);
                         break;
                     case "type":
