@@ -441,11 +441,14 @@ namespace SkinRecolor
             var c = new float[K * 3];
             var t = new float[K * 3];
             var c2 = new float[K];
+            // The centers after the whole-texture adjust: a mapped region is shifted from the adjusted pixel.
+            var a = adjusting ? new float[K * 3] : c;
             for (int k = 0; k < K; k++)
             {
                 c[k * 3] = centers[k].r / 255f; c[k * 3 + 1] = centers[k].g / 255f; c[k * 3 + 2] = centers[k].b / 255f;
                 t[k * 3] = targets[k].r / 255f; t[k * 3 + 1] = targets[k].g / 255f; t[k * 3 + 2] = targets[k].b / 255f;
                 c2[k] = c[k * 3] * c[k * 3] + c[k * 3 + 1] * c[k * 3 + 1] + c[k * 3 + 2] * c[k * 3 + 2];
+                if (adjusting) { var ac = Adjust(centers[k], adjust); a[k * 3] = ac.r / 255f; a[k * 3 + 1] = ac.g / 255f; a[k * 3 + 2] = ac.b / 255f; }
             }
             // Cache to reuse identical remaps within a texture (a GetPixels32 pixel array has far fewer unique colors than pixels).
             var cacheKeys = new int[65536];
@@ -469,14 +472,14 @@ namespace SkinRecolor
                     destination[i] = new Color32(cached.r, cached.g, cached.b, adjusted.a);
                     continue;
                 }
-                var result = RemapOne(px, adjusted, K, c, c2, t, mapped);
+                var result = RemapOne(px, adjusted, K, c, c2, t, a, mapped);
                 cacheKeys[h] = key;
                 cacheVals[h] = result;
                 destination[i] = new Color32(result.r, result.g, result.b, adjusted.a);
             }
         }
 
-        private static Color32 RemapOne(Color32 px, Color32 adjusted, int k, float[] c, float[] c2, float[] t, bool[] mapped)
+        private static Color32 RemapOne(Color32 px, Color32 adjusted, int k, float[] c, float[] c2, float[] t, float[] a, bool[] mapped)
         {
             var pr = px.r / 255f; var pg = px.g / 255f; var pb = px.b / 255f;
             var ar = adjusted.r / 255f; var ag = adjusted.g / 255f; var ab = adjusted.b / 255f;
@@ -506,14 +509,14 @@ namespace SkinRecolor
                 w = d1 + d2 > 1e-12f ? d2 / (d1 + d2) : 1f;
                 w2 = 1f - w;
             }
-            float outR = w * (m1 ? Shift(pr, true, t, c, i1, 0, p1) : ar);
-            float outG = w * (m1 ? Shift(pg, true, t, c, i1, 1, p1) : ag);
-            float outB = w * (m1 ? Shift(pb, true, t, c, i1, 2, p1) : ab);
+            float outR = w * (m1 ? Shift(ar, true, t, a, i1, 0, p1) : ar);
+            float outG = w * (m1 ? Shift(ag, true, t, a, i1, 1, p1) : ag);
+            float outB = w * (m1 ? Shift(ab, true, t, a, i1, 2, p1) : ab);
             if (i2 >= 0 && w2 > 0f)
             {
-                outR += w2 * (m2 ? Shift(pr, true, t, c, i2, 0, p2) : ar);
-                outG += w2 * (m2 ? Shift(pg, true, t, c, i2, 1, p2) : ag);
-                outB += w2 * (m2 ? Shift(pb, true, t, c, i2, 2, p2) : ab);
+                outR += w2 * (m2 ? Shift(ar, true, t, a, i2, 0, p2) : ar);
+                outG += w2 * (m2 ? Shift(ag, true, t, a, i2, 1, p2) : ag);
+                outB += w2 * (m2 ? Shift(ab, true, t, a, i2, 2, p2) : ab);
             }
             return new Color32(ToByte(outR), ToByte(outG), ToByte(outB), px.a);
         }

@@ -211,6 +211,12 @@ namespace SkinRecolor.Tests
             Assert.Equal(White, result[2]);
             Color32 shaded = result[1];
             Assert.True(shaded.r < 20 && shaded.g < 20 && shaded.b > 60 && shaded.b < 160, shaded.ToString());
+
+            // The whole-texture sliders go first in a mapped region too: at no saturation its detail carries no color.
+            var detailed = new Color32[1];
+            PaletteMath.Remap(new[] { new Color32(204, 80, 26, 255) }, detailed, new[] { Red, White }, new[] { true, false },
+                new[] { blue, White }, TexAdjust.Make(0f, 1f, 0f, 1f));
+            Assert.Equal(detailed[0].r, detailed[0].g);
         }
     }
 }
