@@ -130,9 +130,9 @@ internal sealed class LobbySync
 
         if (publishPending && now >= nextPublishTime)
         {
-            publishPending = false;
             nextPublishTime = now + PublishThrottle;
             Publish(lobby);
+            publishPending = false;
         }
 
         if (dirty || now >= nextPollTime)
