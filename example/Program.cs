@@ -33,11 +33,12 @@ namespace SkinRecolor.Example
                 switch (parts[0])
                 {
                     case "frames":
-                        StandIn.Frames(int.Parse(arg, CultureInfo.InvariantCulture));
+                        if (int.TryParse(arg, NumberStyles.Integer, CultureInfo.InvariantCulture, out int count)) StandIn.Frames(count);
+                        else Console.WriteLine("Bad command: " + line);
                         break;
                     case "key":
-                        StandIn.PressKey(Enum.Parse<Key>(arg, true));
-                        StandIn.Frame();
+                        if (Enum.TryParse(arg, true, out Key key)) { StandIn.PressKey(key); StandIn.Frame(); }
+                        else Console.WriteLine("Bad command: " + line);
                         break;
                     case "screen":
                         foreach (GuiControl control in StandIn.Controls) Console.WriteLine(control);
