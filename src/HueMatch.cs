@@ -5,13 +5,13 @@ using UnityEngine;
 namespace SkinRecolor;
 
 /// <summary>
-/// Optional harmony mode (#17): picks which of an item's colored regions serves
+/// The Color hue mode: picks which of an item's colored regions serves
 /// as the rotation reference, and computes the hue rotation that carries that
 /// reference onto a target color.
 ///
 /// The reference is the item's most colorful region — or, when the player has
-/// chosen one (#16), the region of the chosen name whose center lies closest to
-/// the chosen color, serialized as "Cosmetic|#rrggbb".
+/// chosen one, the region of the chosen name whose center lies closest to
+/// the chosen color, serialized as "TextureName|RRGGBB".
 /// </summary>
 internal static class HueMatch
 {
@@ -28,7 +28,7 @@ internal static class HueMatch
     public const float ChoiceTolerance = 0.25f;
 
     /// <summary>
-    /// One of a slot's visible hues (#16): a region per color with the area it
+    /// One of a slot's visible hues: a region per color with the area it
     /// covers, scoped by the hash of its texture name.
     /// </summary>
     public struct Candidate
@@ -39,8 +39,8 @@ internal static class HueMatch
     }
 
     /// <summary>
-    /// Pick the candidate to rotate by: the one closest to the player's pick
-    /// (#16), otherwise the most colorful, largest region (#17).
+    /// Pick the candidate to rotate by: the one closest to the player's pick,
+    /// otherwise the most colorful, largest region.
     /// </summary>
     public static int Pick(List<Candidate> candidates, bool hasChoice, uint choiceScope, Color32 choiceColor)
     {
@@ -77,11 +77,11 @@ internal static class HueMatch
         return best;
     }
 
-    /// <summary>A reference color a player can pick for a shared slot (#16): the slot's texture name plus an exact visible color, serialized as "Cosmetic|#rrggbb".</summary>
+    /// <summary>A reference color a player can pick for a shared slot: the slot's texture name plus an exact visible color, serialized as "TextureName|RRGGBB".</summary>
     public static string FormatChoice(string texture, Color32 center) =>
         PaletteMath.CleanName(texture) + "|" + PaletteMath.Hex(center);
 
-    /// <summary>Parse a chosen reference color (#16); false for anything that is not one.</summary>
+    /// <summary>Parse a chosen reference color; false for anything that is not one.</summary>
     public static bool TryParseChoice(string text, out uint scope, out Color32 color)
     {
         scope = 0;

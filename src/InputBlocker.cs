@@ -8,7 +8,7 @@ namespace SkinRecolor;
 
 /// <summary>
 /// Keeps clicks and moves over the recolor window away from the game's own
-/// UI (#19). Harmony patches on UnityEngine.EventSystems.EventSystem.RaycastAll
+/// UI. Harmony patches on UnityEngine.EventSystems.EventSystem.RaycastAll
 /// and UnityEngine.UI.GraphicRaycaster.Raycast make UI raycasts hit nothing
 /// while menus are blocked. On top of that the game's Menu, Player and Global
 /// input actions are switched off while blocked and switched back on

@@ -7,7 +7,7 @@ using UnityEngine;
 namespace SkinRecolor;
 
 /// <summary>
-/// Shares color profiles with everyone in the current Steam lobby (#13). Each
+/// Shares color profiles with everyone in the current Steam lobby. Each
 /// client publishes its own profile as lobby member data and reads the others'
 /// locally. Best effort: only members running SkinRecolor publish anything.
 /// </summary>

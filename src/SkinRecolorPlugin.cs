@@ -46,7 +46,7 @@ namespace SkinRecolor
         // worn textures' palettes decode.
         private readonly HueMatchState[] hueMatch = new HueMatchState[4];
 
-        // Color candidates behind a Match First pick (one per palette region of every worn,
+        // Color candidates behind a texture-matched target's pick (one per palette region of every worn,
         // finished palette). Reused across resolves.
         private readonly List<HueMatch.Candidate> hueCandidates = new List<HueMatch.Candidate>();
         private readonly List<float> hueCandidateShown = new List<float>();
@@ -216,7 +216,7 @@ namespace SkinRecolor
             }
         }
 
-        // The reference color a Match First target should follow, and the shown color of the
+        // The reference color a texture-matched target should follow, and the shown color of the
         // same place. false = nothing concrete found — pending means a matching texture may
         // still decode (keep the look and retry).
         private bool FindHueReference(
