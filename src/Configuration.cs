@@ -35,12 +35,12 @@ namespace SkinRecolor
         public ConfigEntry<string> ShineColor;
         public ConfigEntry<float> ShineSmoothness;
         public ConfigEntry<bool> NeonEnabled;
-        public readonly ConfigEntry<float>[] Neon = new ConfigEntry<float>[5];
+        public readonly ConfigEntry<float>[] Neon = new ConfigEntry<float>[Effects.NeonNames.Length];
         /// <summary>
         /// One On/Off entry and one value per effect slider, in <see cref="Effects.Sliders"/> order.
         /// </summary>
-        public readonly ConfigEntry<bool>[] EffectOn = new ConfigEntry<bool>[11];
-        public readonly ConfigEntry<float>[] EffectValue = new ConfigEntry<float>[11];
+        public readonly ConfigEntry<bool>[] EffectOn = new ConfigEntry<bool>[Effects.Sliders.Length];
+        public readonly ConfigEntry<float>[] EffectValue = new ConfigEntry<float>[Effects.Sliders.Length];
         public ConfigEntry<bool> ExactColors;
         public ConfigEntry<bool> RegionsEnabled;
         public ConfigEntry<int> RegionCount;
@@ -217,13 +217,13 @@ namespace SkinRecolor
                 section, "Shine Smoothness", 0.5f,
                 new ConfigDescription("Glossiness (0-1).", range01));
             target.NeonEnabled = cfg.Bind(section, "Neon Enabled", false, "The game's Neon effect, per channel.");
-            for (int channel = 0; channel < 5; channel++)
+            for (int channel = 0; channel < Effects.NeonNames.Length; channel++)
             {
                 target.Neon[channel] = cfg.Bind(
                     section, "Neon " + Effects.NeonNames[channel], 0f,
                     new ConfigDescription("Neon " + Effects.NeonNames[channel].ToLowerInvariant() + " amount (0-1).", range01));
             }
-            for (int index = 0; index < 11; index++)
+            for (int index = 0; index < Effects.Sliders.Length; index++)
             {
                 Effects.Def def = Effects.Sliders[index];
                 target.EffectOn[index] = cfg.Bind(section, def.Key + " Enabled", false, def.Help);
@@ -235,8 +235,8 @@ namespace SkinRecolor
                 section, "Texture Regions Enabled", false,
                 "Recolor each color region of the skin's texture separately (see Texture Regions Map).");
             target.RegionCount = cfg.Bind(
-                section, "Texture Regions Count", 6,
-                new ConfigDescription("How many color regions each texture is split into.", new AcceptableValueRange<int>(2, 16)));
+                section, "Texture Regions Count", PaletteMath.DefaultRegions,
+                new ConfigDescription("How many color regions each texture is split into.", new AcceptableValueRange<int>(PaletteMath.MinRegions, PaletteMath.MaxRegions)));
             target.RegionMap = cfg.Bind(
                 section, "Texture Regions Map", string.Empty,
                 "Region colors, set from the window. Format: TextureName|RRGGBB>RRGGBB;... (* = any texture). The " +
@@ -246,18 +246,18 @@ namespace SkinRecolor
                 new ConfigDescription(
                     "Whole-texture brightness, added to every pixel (-1 = black, 0 = unchanged, 1 = white). Needs " +
                     "Texture Regions Enabled. Region colors you set stay exact.",
-                    new AcceptableValueRange<float>(-1f, 1f)));
+                    new AcceptableValueRange<float>(TexAdjust.MinBrightness, TexAdjust.MaxBrightness)));
             target.TexContrast = cfg.Bind(
                 section, "Texture Contrast", 1f,
-                new ConfigDescription("Whole-texture contrast (0 = flat gray, 1 = unchanged, 2 = double).", new AcceptableValueRange<float>(0f, 2f)));
+                new ConfigDescription("Whole-texture contrast (0 = flat gray, 1 = unchanged, 2 = double).", new AcceptableValueRange<float>(TexAdjust.MinContrast, TexAdjust.MaxContrast)));
             target.TexSaturation = cfg.Bind(
                 section, "Texture Saturation", 1f,
-                new ConfigDescription("Whole-texture saturation (0 = grayscale, 1 = unchanged, 2 = double).", new AcceptableValueRange<float>(0f, 2f)));
+                new ConfigDescription("Whole-texture saturation (0 = grayscale, 1 = unchanged, 2 = double).", new AcceptableValueRange<float>(TexAdjust.MinSaturation, TexAdjust.MaxSaturation)));
             target.TexMidtones = cfg.Bind(
                 section, "Texture Midtones", 1f,
                 new ConfigDescription(
                     "Whole-texture midtones / gamma (below 1 = darker, 1 = unchanged, above 1 = brighter).",
-                    new AcceptableValueRange<float>(0.2f, 5f)));
+                    new AcceptableValueRange<float>(TexAdjust.MinMidtones, TexAdjust.MaxMidtones)));
             target.ShaderValues = cfg.Bind(
                 section, "Shader Settings", string.Empty,
                 "Raw skin-shader property values, set from the window's Shader settings section. Format: " +
@@ -406,7 +406,7 @@ namespace SkinRecolor
                 {
                     return names;
                 }
-                foreach (string file in Directory.GetFiles(PresetFolder, "*.txt"))
+                foreach (string file in Directory.GetFiles(PresetFolder, "*" + PresetExtension))
                 {
                     names.Add(Path.GetFileNameWithoutExtension(file));
                 }
@@ -589,16 +589,16 @@ namespace SkinRecolor
                     Smoothness = Mathf.Clamp01(source.ShineSmoothness.Value),
                     Neon = enabled && source.NeonEnabled.Value,
                 };
-                for (int channel = 0; channel < 5; channel++)
+                for (int channel = 0; channel < Effects.NeonNames.Length; channel++)
                 {
                     fx.NeonValues[channel] = Mathf.Clamp01(source.Neon[channel].Value);
                 }
                 fx.Palette = enabled && source.RegionsEnabled.Value;
-                fx.PaletteRegions = Mathf.Clamp(source.RegionCount.Value, 2, 16);
+                fx.PaletteRegions = Mathf.Clamp(source.RegionCount.Value, PaletteMath.MinRegions, PaletteMath.MaxRegions);
                 fx.PaletteEntries = PaletteMath.ToEntries(PaletteMath.Parse(source.RegionMap.Value));
                 fx.Adjust = fx.Palette ? source.Adjust : TexAdjust.None;
                 fx.ShaderValues = enabled ? ShaderSettings.Parse(source.ShaderValues.Value).ToArray() : ShaderSettings.None;
-                for (int index = 0; index < 11; index++)
+                for (int index = 0; index < Effects.Sliders.Length; index++)
                 {
                     fx.EffectOn[index] = enabled && source.EffectOn[index].Value;
                     fx.EffectValue[index] = Mathf.Clamp01(source.EffectValue[index].Value);

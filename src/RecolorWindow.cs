@@ -494,17 +494,17 @@ namespace SkinRecolor
             {
                 Toggle(tc.NeonEnabled, " Neon (the game's Neon effect, per channel)");
                 GUI.enabled = on && tc.NeonEnabled.Value;
-                for (int i = 0; i < 5; i++)
+                for (int i = 0; i < Effects.NeonNames.Length; i++)
                     SliderRow(k + "neon" + i, Effects.NeonNames[i], tc.Neon[i], 0f, 1f, 100f, "%", 0.001f);
                 GUI.enabled = on;
             }
 
             int effectsOn = 0;
-            for (int i = 0; i < 11; i++)
+            for (int i = 0; i < Effects.Sliders.Length; i++)
                 if (tc.EffectOn[i].Value) effectsOn++;
             if (Section(SecEffects, effectsOn > 0 ? String.Format("Effects ({0} on)", effectsOn) : "Effects", effectsOn > 0))
             {
-                for (int i = 0; i < 11; i++)
+                for (int i = 0; i < Effects.Sliders.Length; i++)
                 {
                     GUILayout.BeginHorizontal();
                     bool fx = GUILayout.Toggle(tc.EffectOn[i].Value, " " + Effects.Sliders[i].Label, GUILayout.Width(116f));
@@ -548,10 +548,10 @@ namespace SkinRecolor
 
             GUILayout.Label("<b>Whole texture</b>", note);
             // Whole-texture adjust, applied before the region colors.
-            SliderRow(key + "texBright", "Brightness", tc.TexBrightness, -1f, 1f, 100f, "%", 0.001f);
-            SliderRow(key + "texContrast", "Contrast", tc.TexContrast, 0f, 2f, 100f, "%", 0.001f);
-            SliderRow(key + "texSat", "Saturation", tc.TexSaturation, 0f, 2f, 100f, "%", 0.001f);
-            SliderRow(key + "texMid", "Midtones", tc.TexMidtones, 0.2f, 5f, 1f, "x", 0.01f);
+            SliderRow(key + "texBright", "Brightness", tc.TexBrightness, TexAdjust.MinBrightness, TexAdjust.MaxBrightness, 100f, "%", 0.001f);
+            SliderRow(key + "texContrast", "Contrast", tc.TexContrast, TexAdjust.MinContrast, TexAdjust.MaxContrast, 100f, "%", 0.001f);
+            SliderRow(key + "texSat", "Saturation", tc.TexSaturation, TexAdjust.MinSaturation, TexAdjust.MaxSaturation, 100f, "%", 0.001f);
+            SliderRow(key + "texMid", "Midtones", tc.TexMidtones, TexAdjust.MinMidtones, TexAdjust.MaxMidtones, 1f, "x", 0.01f);
             GUILayout.BeginHorizontal();
             GUILayout.Label("Applied to every pixel first. Region colors you set below stay exactly as typed.", note);
             if (GUILayout.Button("Reset sliders", GUILayout.Width(110f)))
@@ -565,7 +565,7 @@ namespace SkinRecolor
             GUILayout.Label("<b>Color regions</b>", note);
             // Color regions: the main colors found per skin texture; each can be mapped to another color, and hue/tint/effects then work on top.
             int centerCount = tc.RegionCount.Value;
-            IntSliderRow(key + "regionCount", "Regions", tc.RegionCount, 2, 16);
+            IntSliderRow(key + "regionCount", "Regions", tc.RegionCount, PaletteMath.MinRegions, PaletteMath.MaxRegions);
             TexAdjust adjust = tc.Adjust;
             plugin.Engine.CollectLocalTextures(plugin.Settings.UseCharacterForAll.Value, index, regionTextures, regionHues, true);
             if (regionTextures.Count == 0)
@@ -727,7 +727,7 @@ namespace SkinRecolor
                     changed |= DrawShaderProperty(key, m, shader, i, name, type, flags, values, partKey, part != null ? part.Name : null);
                 }
             }
-            if (Stable(key + "shaderOverWire", values.Count > 96))
+            if (Stable(key + "shaderOverWire", values.Count > ShaderSettings.MaxWireTotal))
                 GUILayout.Label("<color=#FFB080>" + values.Count + " set: modded friends get the first 96.</color>", note);
             GUILayout.Space(2f);
             GUILayout.BeginHorizontal();
@@ -973,7 +973,7 @@ namespace SkinRecolor
                 e.Target = new Color32(target.Value.r, target.Value.g, target.Value.b, 255);
                 entries[existing] = e;
             }
-            else if (entries.Count >= 1024)
+            else if (entries.Count >= PaletteMath.MaxEntries)
                 // Full: warn instead of adding.
                 regionsFull = true;
             else entries.Add(new PaletteConfigEntry { Texture = PaletteMath.CleanName(texture), Source = center, Target = new Color32(target.Value.r, target.Value.g, target.Value.b, 255) });
@@ -1098,7 +1098,7 @@ namespace SkinRecolor
                 tc.HueColorChoice.Value = string.Empty;
             SkinRecolorPlugin.HueMatchState match = plugin.GetHueMatch(index);
             bool chosen = HueMatch.TryParseChoice(tc.HueColorChoice.Value, out uint chosenScope, out Color32 chosenRef);
-            int centerCount = Mathf.Clamp(tc.RegionCount.Value, 2, 16);
+            int centerCount = Mathf.Clamp(tc.RegionCount.Value, PaletteMath.MinRegions, PaletteMath.MaxRegions);
             int swatchSize = Mathf.Max(4, Mathf.FloorToInt((ContentWidth - 162f) / 32f));
             plugin.Engine.CollectLocalTextures(plugin.Settings.UseCharacterForAll.Value, index, hueTextures, hueHues, false);
             if (hueTextures.Count == 0)

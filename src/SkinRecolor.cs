@@ -269,7 +269,7 @@ namespace SkinRecolor
 
         public static ShaderValue Sanitize(ShaderValue v)
         {
-            if ((int)v.Kind < 0 || (int)v.Kind > 3) v.Kind = ShaderValueKind.Float;
+            if (v.Kind > ShaderValueKind.Int) v.Kind = ShaderValueKind.Float;
             v.X = Clean(v.X); v.Y = Clean(v.Y); v.Z = Clean(v.Z); v.W = Clean(v.W);
             if (v.Kind == ShaderValueKind.Int) v.X = (float)Math.Round(v.X);
             if (v.FloatCount == 1) v.Y = v.Z = v.W = 0f;

@@ -44,7 +44,7 @@ namespace SkinRecolor
 
         // Per-slot state of a texture-matched target (color mode). Resolution happens as the
         // worn textures' palettes decode.
-        private readonly HueMatchState[] hueMatch = new HueMatchState[4];
+        private readonly HueMatchState[] hueMatch = new HueMatchState[Settings.TargetCount];
 
         // Color candidates behind a texture-matched target's pick (one per palette region of every worn,
         // finished palette). Reused across resolves.
@@ -228,7 +228,7 @@ namespace SkinRecolor
             pending = false;
             if (Engine == null || Textures == null) { pending = true; return false; }
 
-            int regions = Mathf.Clamp(src.RegionCount.Value, 2, 16);
+            int regions = Mathf.Clamp(src.RegionCount.Value, PaletteMath.MinRegions, PaletteMath.MaxRegions);
             bool pinned = HueMatch.TryParseChoice(src.HueColorChoice.Value, out uint pinnedScope, out Color32 pinnedColor);
             Engine.CollectLocalTextures(false, slot, wornTextures, wornHues, false);
             hueCandidates.Clear();
@@ -328,7 +328,7 @@ namespace SkinRecolor
                 bool needsHueMatch = src.Enabled.Value && src.Mode.Value == HueMode.Color;
                 if (!needsPalette && !needsHueMatch) continue;
                 int wanted = fx != null ? fx.PaletteRegions :
-                    Mathf.Clamp(src.RegionCount.Value, 2, 16);
+                    Mathf.Clamp(src.RegionCount.Value, PaletteMath.MinRegions, PaletteMath.MaxRegions);
                 Engine.CollectLocalTextures(false, s, wornTextures, wornHues, false);
                 hash = hash * 31 + s + 1;
                 for (int i = 0; i < wornTextures.Count; i++)

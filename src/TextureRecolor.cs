@@ -81,7 +81,7 @@ internal sealed class TextureRecolor
     {
         Source s = GetSource(tex);
         if (s == null || s.Failed) return null;
-        regions = Mathf.Clamp(regions, 2, 16);
+        regions = Mathf.Clamp(regions, PaletteMath.MinRegions, PaletteMath.MaxRegions);
         if (s.Palettes.TryGetValue(regions, out PaletteResult r)) return r;
         if (s.AnalysisQueued.Add(regions))
         {

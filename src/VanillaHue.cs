@@ -52,7 +52,7 @@ namespace SkinRecolor
         readonly List<JobKey> keyBuffer = new List<JobKey>();
         readonly Fingerprint probe = new Fingerprint();
         readonly Stopwatch clock = new Stopwatch();
-        SpoofPair[][] publishedPairs = new SpoofPair[4][];
+        SpoofPair[][] publishedPairs = new SpoofPair[Settings.TargetCount][];
         bool pairsDirty;
         float nextCheck;
         float lastProfileChange = -1000f;
@@ -148,7 +148,7 @@ namespace SkinRecolor
         /// <summary>Publishes the current spoof pairs into a profile.</summary>
         public void FillPairs(ColorProfile profile)
         {
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < Settings.TargetCount; i++)
                 profile.Pairs[i] = publishedPairs[i];
         }
 
@@ -868,7 +868,7 @@ namespace SkinRecolor
 
         void RebuildPairs(float now)
         {
-            List<SpoofPair>[] lists = new List<SpoofPair>[4];
+            List<SpoofPair>[] lists = new List<SpoofPair>[Settings.TargetCount];
             ColorProfile profile = plugin.BaseProfile;
 
             foreach (KeyValuePair<int, GearContext> kv in contexts)
@@ -902,12 +902,12 @@ namespace SkinRecolor
                 if (lp.Until <= now)
                 {
                     lingering.RemoveAt(i);
-                    if (expired == null) expired = new List<SpoofPair>[4];
+                    if (expired == null) expired = new List<SpoofPair>[Settings.TargetCount];
                     AddPair(expired, lp.Slot, lp.Pair.Rolled, lp.Pair.Exact);
                 }
                 else AddPair(lists, lp.Slot, lp.Pair.Rolled, lp.Pair.Exact);
             }
-            for (int s = 0; s < 4; s++)
+            for (int s = 0; s < Settings.TargetCount; s++)
             {
                 SpoofPair[] old = publishedPairs[s];
                 if (old == null) continue;
@@ -920,9 +920,9 @@ namespace SkinRecolor
                 }
             }
 
-            SpoofPair[][] fresh = new SpoofPair[4][];
+            SpoofPair[][] fresh = new SpoofPair[Settings.TargetCount][];
             bool changed = false;
-            for (int s = 0; s < 4; s++)
+            for (int s = 0; s < Settings.TargetCount; s++)
             {
                 fresh[s] = lists[s] != null && lists[s].Count > 0 ? lists[s].ToArray() : null;
                 if (!SamePairs(fresh[s], publishedPairs[s])) changed = true;
@@ -1160,7 +1160,7 @@ namespace SkinRecolor
         bool AnyHueChange()
         {
             ColorProfile p = plugin.BaseProfile;
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < Settings.TargetCount; i++)
                 if (p.Targets[i].ChangesHue) return true;
             return false;
         }
