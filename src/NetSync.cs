@@ -425,15 +425,13 @@ namespace SkinRecolor
             {
                 try
                 {
-                    byte version = ProtocolVersion;
-                    writer.WriteValueSafe(version);
+                    writer.WriteValueSafe(ProtocolVersion);
                     writer.WriteValueSafe(kind);
                     writer.WriteValueSafe(owner);
                     if (kind == KindState)
                     {
                         byte[] data = (profile ?? ColorProfile.Empty).ToBytes();
-                        int len = data.Length;
-                        writer.WriteValueSafe(len);
+                        writer.WriteValueSafe(data.Length);
                         writer.WriteBytesSafe(data);
                     }
 

@@ -706,7 +706,6 @@ namespace SkinRecolor
                 if (part.Material != null) shaderMaterials.Add(part.Material);
             }
 
-            var drawnNames = shownShaderProps;
             foreach (Material m in shaderMaterials)
             {
                 Shader shader = m.shader;
@@ -723,7 +722,7 @@ namespace SkinRecolor
                     if (name == "_HueShift" || !ShaderSettings.ValidName(name)) continue;
                     ShaderPropertyFlags flags = shader.GetPropertyFlags(i);
                     if ((flags & (ShaderPropertyFlags.HideInInspector | ShaderPropertyFlags.PerRendererData)) != 0 && !showHidden) continue;
-                    if (!drawnNames.Add(name)) continue; // drawn already for an earlier material this pass
+                    if (!shownShaderProps.Add(name)) continue; // drawn already for an earlier material this pass
                     changed |= DrawShaderProperty(key, m, shader, i, name, type, flags, values, partKey, part != null ? part.Name : null);
                 }
             }

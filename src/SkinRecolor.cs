@@ -523,7 +523,7 @@ namespace SkinRecolor
         {
             var rng = new Pigeon.Math.Random(Upgrade.ModifyPropertySeed(seed, plan.FastHueIndex));
             var h = plan.FastHue;
-            if (rng.NextFloat() <= h.chance + 0.0f)
+            if (rng.NextFloat() <= h.chance)
                 return h.curve.Evaluate(rng.NextFloat());
             return defaultHue;
         }

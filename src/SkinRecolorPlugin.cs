@@ -318,8 +318,7 @@ namespace SkinRecolor
             float now = Time.unscaledTime;
             if (wornChecked && now < nextWornCheck) return;
             nextWornCheck = now + 0.5f;
-            const int seed = 17;
-            int hash = seed;
+            int hash = 17;
             for (int s = 0; s < settingsProfile.Fx.Length; s++)
             {
                 var fx = settingsProfile.Fx[s];

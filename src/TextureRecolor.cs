@@ -303,17 +303,16 @@ internal sealed class TextureRecolor
 
     private void StartNextRemap(float now)
     {
-        Output pick = null;
+        Output job = null;
         foreach (Output o in outputs.Values)
         {
             if (o.Tex != null || o.Running || o.Failed
                 || now - o.FirstRequested < RequestDebounce
                 || now - o.LastUsed > 0.5f || o.Src.Tex == null || o.Src.Failed) continue;
             if (o.Src.Pixels == null) { QueueReadback(o.Src); continue; }
-            if (pick == null || o.LastUsed > pick.LastUsed) pick = o;
+            if (job == null || o.LastUsed > job.LastUsed) job = o;
         }
-        if (pick == null) return;
-        Output job = pick;
+        if (job == null) return;
         Color32[] pixels = job.Src.Pixels;
         job.Src.LastPixelUse = now;
         job.Running = true;

@@ -328,9 +328,7 @@ namespace SkinRecolor
         void Maintain(float now)
         {
             wanted.Clear();
-            bool alive;
-            bool aloneAsHost;
-            alive = NetworkLive(out aloneAsHost);
+            bool alive = NetworkLive(out bool aloneAsHost);
 
             foreach (KeyValuePair<int, GearContext> kv in contexts)
             {
@@ -462,7 +460,7 @@ namespace SkinRecolor
                 if (!warnedResync)
                 {
                     warnedResync = true;
-                    Exception inner = e as System.Reflection.TargetInvocationException;
+                    Exception inner = e as TargetInvocationException;
                     Exception show = inner != null && inner.InnerException != null ? inner.InnerException : e;
                     SkinRecolorPlugin.Log.LogWarning("Re-sending skins failed (shown once): " + show.Message);
                 }
@@ -727,9 +725,8 @@ namespace SkinRecolor
                     continue;
                 }
 
-                double before = t0;
                 bool done = Step(job, FrameBudgetMs);
-                job.SpentMs += clock.Elapsed.TotalMilliseconds - before;
+                job.SpentMs += clock.Elapsed.TotalMilliseconds - t0;
                 job.Result.Progress = Mathf.Clamp01(Mathf.Max(job.Fast / (float)MaxFastCandidates,
                     job.Full / (float)MaxFullEvaluations, (float)(job.SpentMs / MaxJobMs)));
 
