@@ -65,11 +65,11 @@ namespace SkinRecolor
                 var part = token.Trim();
                 if (part.Length == 0) continue;
                 var texture = "*";
-                var arrow = part.LastIndexOf('|');
-                if (arrow >= 0)
+                var bar = part.LastIndexOf('|');
+                if (bar >= 0)
                 {
-                    texture = CleanName(part.Substring(0, arrow));
-                    part = part.Substring(arrow + 1);
+                    texture = CleanName(part.Substring(0, bar));
+                    part = part.Substring(bar + 1);
                 }
                 var gt = part.IndexOf('>');
                 if (gt < 0) continue;

@@ -558,10 +558,10 @@ namespace SkinRecolor
                 CollectGearRenderers(pl);
                 rendererBuffer.Clear();
                 pl.GetComponentsInChildren<Renderer>(true, rendererBuffer);
-                for (int i2 = 0; i2 < rendererBuffer.Count; i2++)
+                for (int k = 0; k < rendererBuffer.Count; k++)
                 {
-                    Renderer r0 = rendererBuffer[i2];
-                    if (r0 != null && !slotMap.ContainsKey(r0)) slotMap[r0] = 0;
+                    Renderer r = rendererBuffer[k];
+                    if (r != null && !slotMap.ContainsKey(r)) slotMap[r] = 0;
                 }
                 // Body-model renderers of the player's rig (tpN identity).
                 Renderer[] rigModels = null;
@@ -720,13 +720,11 @@ namespace SkinRecolor
                 Renderer[] rigModels = primary != null ? new Renderer[] { primary } : null;
 
                 for (int k = 0; k < rendererBuffer.Count; k++)
-                    Track(rendererBuffer[k], local, true, hasId, ownerId, steamId, Slot1, true,
+                    Track(rendererBuffer[k], local, true, hasId, ownerId, steamId, Settings.CharacterSlot, true,
                         RoleOf(rendererBuffer[k], rigModels, secondary));
             }
             rendererBuffer.Clear();
         }
-
-        private const int Slot1 = 0;
 
         // Maps each gear item's renderers (and its SkinRenderers arrays) to the gear's color slot:
         // Player.Gear[0] = Head, [1] = Back, the rest = Held.
@@ -1002,8 +1000,8 @@ namespace SkinRecolor
             else if (t.ChangesHue)
             {
                 // Override takes the target hue verbatim; otherwise it shifts the game's hue.
-                float defTurns = t.HueDegrees / 360f * HueUnitsPerTurn;
-                finalHue = Mathf.Repeat(t.Override ? defTurns : (baseHue + defTurns), HueUnitsPerTurn);
+                float targetTurns = t.HueDegrees / 360f * HueUnitsPerTurn;
+                finalHue = Mathf.Repeat(t.Override ? targetTurns : (baseHue + targetTurns), HueUnitsPerTurn);
             }
             else
             {

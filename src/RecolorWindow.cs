@@ -36,7 +36,7 @@ namespace SkinRecolor
 
         private static readonly string[] ModeLabels = { "Shift skin's hue", "Override hue", "Color code" };
         private static readonly float[] HuePresets = { 0f, 45f, 90f, 135f, 180f, 225f, 270f, 315f };
-        private static readonly Color[] TintPresets =
+        private static readonly Color[] ColorPresets =
         {
             new Color(1f, 1f, 1f),
             new Color(0.08f, 0.08f, 0.08f),
@@ -1255,7 +1255,7 @@ namespace SkinRecolor
                 set(fromChannels);
 
             GUILayout.BeginHorizontal();
-            foreach (Color preset in TintPresets)
+            foreach (Color preset in ColorPresets)
             {
                 Rect r = GUILayoutUtility.GetRect(22f, 18f, GUILayout.ExpandWidth(true));
                 if (GUI.Button(r, GUIContent.none))

@@ -160,8 +160,8 @@ namespace SkinRecolor
             int faceIndex = -1;
             if (!string.IsNullOrEmpty(faceLightPart))
             {
-                int dot = faceLightPart.LastIndexOf('#');
-                if (dot < 0 || !int.TryParse(faceLightPart.Substring(dot + 1), NumberStyles.Integer,
+                int sep = faceLightPart.LastIndexOf('#');
+                if (sep < 0 || !int.TryParse(faceLightPart.Substring(sep + 1), NumberStyles.Integer,
                         CultureInfo.InvariantCulture, out faceIndex))
                     faceIndex = -1;
             }

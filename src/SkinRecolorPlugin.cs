@@ -378,10 +378,10 @@ namespace SkinRecolor
         internal ColorProfile GetRemoteProfile(ulong steamId, bool hasClientId, ulong clientId)
         {
             ColorProfile lobby = Lobby?.GetProfile(steamId);
-            ColorProfile udp = hasClientId ? Net.GetRemote(clientId) : null;
-            if (lobby == null) return udp;
-            if (udp == null) return lobby;
-            return udp.ReceivedAt > lobby.ReceivedAt ? udp : lobby;
+            ColorProfile net = hasClientId ? Net.GetRemote(clientId) : null;
+            if (lobby == null) return net;
+            if (net == null) return lobby;
+            return net.ReceivedAt > lobby.ReceivedAt ? net : lobby;
         }
 
         // --- misc ---------------------------------------------------------

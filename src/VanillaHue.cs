@@ -35,6 +35,7 @@ namespace SkinRecolor
         const int MaxBaselines = 256;
         const float CheckInterval = 0.25f;
         const int MaxCachedResults = 512;
+        const int CurveSamples = 256;
 
         internal static VanillaHue Instance;
 
@@ -645,10 +646,10 @@ namespace SkinRecolor
             float lowest = float.PositiveInfinity, highest = float.NegativeInfinity;
             foreach (SkinUpgradeProperty_Hue prop in plan.HueProps)
             {
-                float[] v = new float[MaxBaselines + 1];
-                for (int i = 0; i <= MaxBaselines; i++)
+                float[] v = new float[CurveSamples + 1];
+                for (int i = 0; i <= CurveSamples; i++)
                 {
-                    v[i] = prop.curve.Evaluate(i / (float)MaxBaselines);
+                    v[i] = prop.curve.Evaluate(i / (float)CurveSamples);
                     lowest = Mathf.Min(lowest, v[i]);
                     highest = Mathf.Max(highest, v[i]);
                 }
@@ -705,7 +706,7 @@ namespace SkinRecolor
 
             uint rng = unchecked((uint)(key.UpgradeId * 73856093 ^ key.Seed * 19349663 ^ key.TargetQ * 83492791 ^ unchecked((int)0x9E3779B9)));
             if (rng == 0u) rng = 0x01234567u;
-            jobs.Add(new SearchJob { Key = key, B = b, Target = target, Rng = rng, Gear = gear, Owner = owner, Result = result });
+            jobs.Add(new SearchJob { Key = key, Baseline = b, Target = target, Rng = rng, Gear = gear, Owner = owner, Result = result });
             return result;
         }
 
@@ -741,7 +742,7 @@ namespace SkinRecolor
         /// <summary>True when the job reached a final outcome during this step.</summary>
         bool Step(SearchJob job, double endMs)
         {
-            Baseline b = job.B;
+            Baseline b = job.Baseline;
             const float foundDistance = AcceptDegrees / 360f;
             const float acceptDistance = FallbackDegrees / 360f;
             int burst = b.FastOk ? 256 : 1;
@@ -815,8 +816,8 @@ namespace SkinRecolor
                 // One last replay of the owned roll re-proves it still simulates as it did.
                 SandboxResult res;
                 string error;
-                if (!SkinSandbox.Run(job.B.Plan, job.Key.Seed, job.Gear, job.Owner, probe, out res, out error)
-                    || !probe.Matches(job.B.Print) || !SameHue(res.Hue, job.B.OwnHue))
+                if (!SkinSandbox.Run(job.Baseline.Plan, job.Key.Seed, job.Gear, job.Owner, probe, out res, out error)
+                    || !probe.Matches(job.Baseline.Print) || !SameHue(res.Hue, job.Baseline.OwnHue))
                 {
                     r.State = SearchState.Failed;
                     r.Reason = error != null
@@ -966,9 +967,9 @@ namespace SkinRecolor
             }
             if (!FeatureOn) return;
 
-            List<GearContext> lists = new List<GearContext>(contexts.Values);
-            lists.Sort(delegate(GearContext a, GearContext b) { return a.IsCharacter == b.IsCharacter ? 0 : (a.IsCharacter ? -1 : 1); });
-            foreach (GearContext ctx in lists)
+            List<GearContext> ordered = new List<GearContext>(contexts.Values);
+            ordered.Sort(delegate(GearContext a, GearContext b) { return a.IsCharacter == b.IsCharacter ? 0 : (a.IsCharacter ? -1 : 1); });
+            foreach (GearContext ctx in ordered)
             foreach (SentRecord rec in ctx.Records)
             {
                 if (rec.InstanceId == 0 || rec.Skin == null) continue;
@@ -1083,7 +1084,7 @@ namespace SkinRecolor
         sealed class SearchJob
         {
             public JobKey Key;
-            public Baseline B;
+            public Baseline Baseline;
             public float Target;
             public uint Rng;
             public int Fast, Full;
