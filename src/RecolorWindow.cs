@@ -92,31 +92,31 @@ namespace SkinRecolor
         private bool mouseOverWindow;
 
         // Strings frozen at Layout so Layout and Repaint always draw the same controls.
-        private readonly Dictionary<string, String> layoutStrings = new Dictionary<string, String>();
+        private readonly Dictionary<string, string> layoutStrings = new Dictionary<string, string>();
         // Scratch: the skin's color textures and their hues (from Engine.CollectLocalTextures), refilled each draw.
         private readonly List<Texture> regionTextures = new List<Texture>();
         private readonly List<float> regionHues = new List<float>();
         private readonly List<Texture> hueTextures = new List<Texture>();
         private readonly List<float> hueHues = new List<float>();
 
-        private readonly Dictionary<String, bool> layoutFlags = new Dictionary<string, bool>();
-        private String selectedRegion; // the skin-region row currently open for editing
+        private readonly Dictionary<string, bool> layoutFlags = new Dictionary<string, bool>();
+        private string selectedRegion; // the skin-region row currently open for editing
         private bool regionsFull;      // a save was refused because the slot holds the most regions: warn about it
         private int shownTab;          // the target tab as of the last Layout
 
         // Shader settings: the materials of the skin whose shader properties are listed.
         private readonly List<Material> shaderMaterials = new List<Material>();
         // Property names already drawn this pass: different materials may use the same properties.
-        private readonly HashSet<String> shownShaderProps = new HashSet<string>();
+        private readonly HashSet<string> shownShaderProps = new HashSet<string>();
         // Which parts of the skin (per target) the shader overrides apply to.
         private readonly List<RecolorEngine.PartInfo> skinParts = new List<RecolorEngine.PartInfo>();
-        private readonly Dictionary<int, String> shaderPartWanted = new Dictionary<int, string>(); // the part the user picked (empty = every part)
-        private readonly Dictionary<int, String> shaderPartShown = new Dictionary<int, string>();  // the part the controls below show this pass
+        private readonly Dictionary<int, string> shaderPartWanted = new Dictionary<int, string>(); // the part the user picked (empty = every part)
+        private readonly Dictionary<int, string> shaderPartShown = new Dictionary<int, string>();  // the part the controls below show this pass
         // HDR color editors remember the base color and intensity last written per property.
         private readonly Dictionary<string, HdrEdit> hdrEdits = new Dictionary<string, HdrEdit>();
         private bool showHiddenShaderProps;
         // Lines describing what players without the mod see.
-        private readonly List<String> vanillaLines = new List<String>();
+        private readonly List<string> vanillaLines = new List<string>();
 
         // The game locks its own aim and firing while a menu is open, so without this the cursor pointed at the world behind the window.
         private void LockGameInput()
@@ -360,7 +360,7 @@ namespace SkinRecolor
             }
         }
 
-        private readonly HashSet<String> loggedGuiErrors = new HashSet<string>();
+        private readonly HashSet<string> loggedGuiErrors = new HashSet<string>();
 
         // Logs each distinct GUI error once; ExitGUIException passes through untouched.
         private void DrawWindow(int id)
@@ -502,7 +502,7 @@ namespace SkinRecolor
             int effectsOn = 0;
             for (int i = 0; i < Effects.Sliders.Length; i++)
                 if (tc.EffectOn[i].Value) effectsOn++;
-            if (Section(SecEffects, effectsOn > 0 ? String.Format("Effects ({0} on)", effectsOn) : "Effects", effectsOn > 0))
+            if (Section(SecEffects, effectsOn > 0 ? string.Format("Effects ({0} on)", effectsOn) : "Effects", effectsOn > 0))
             {
                 for (int i = 0; i < Effects.Sliders.Length; i++)
                 {
@@ -596,7 +596,7 @@ namespace SkinRecolor
                     int entry = PaletteMath.FindEntry(entries, texName, center);
                     Color32 target = entry >= 0 ? entries[entry].Target : center;
                     string rk = key + "rg." + texture.GetInstanceID() + "." + PaletteMath.Hex(center);
-                    bool show = String.Equals(open, rk, StringComparison.Ordinal);
+                    bool show = string.Equals(open, rk, StringComparison.Ordinal);
                     Color32 shownOriginal = (Color32)ColorUtil.RotateHue(PaletteMath.Adjust(center, adjust), texHue);
                     GUILayout.BeginHorizontal();
                     Swatch(shownOriginal, 24f);
@@ -604,7 +604,7 @@ namespace SkinRecolor
                     // Unchanged regions show the skin's real color (hue included); exact codes show the code untouched.
                     Swatch(entry >= 0 ? (exactRegions ? (Color)target : ColorUtil.RotateHue(target, texHue)) : shownOriginal, 24f);
                     string typed = EditField(rk + ".hex", "#" + PaletteMath.Hex(entry >= 0 ? target : shownOriginal), 80f, 9);
-                    GUILayout.Label(String.Format("{0:0.#}%", colors.Coverage[ci] * 100f), GUILayout.Width(44f));
+                    GUILayout.Label(string.Format("{0:0.#}%", colors.Coverage[ci] * 100f), GUILayout.Width(44f));
                     if (GUILayout.Button(show ? "Done" : "Edit", GUILayout.Width(50f))) selectedRegion = show ? null : rk;
                     bool wasEnabled = GUI.enabled;
                     GUI.enabled = wasEnabled && entry >= 0;
@@ -653,7 +653,7 @@ namespace SkinRecolor
             if (string.IsNullOrEmpty(raw)) return "Shader settings";
             int count = ShaderSettings.Parse(raw).Count;
             if (count <= 0) return "Shader settings";
-            return String.Format("Shader settings ({0} set)", count);
+            return string.Format("Shader settings ({0} set)", count);
         }
 
         // "Shader settings": the skin's own shader properties.
@@ -712,7 +712,7 @@ namespace SkinRecolor
                 if (shader == null) continue;
                 GUILayout.Space(3f);
                 GUILayout.Label("<b>" + shader.name.Replace("<", "<\u200B") + "</b>" +
-                    (part != null ? String.Format("  <color=#9a9a9a>{0}, {1} set</color>", PartLabel(part), partCount) : string.Empty), note);
+                    (part != null ? string.Format("  <color=#9a9a9a>{0}, {1} set</color>", PartLabel(part), partCount) : string.Empty), note);
                 int count = shader.GetPropertyCount();
                 for (int i = 0; i < count; i++)
                 {
@@ -741,7 +741,7 @@ namespace SkinRecolor
             if (changed)
             {
                 string written = ShaderSettings.Format(values);
-                if (!String.Equals(written, tc.ShaderValues.Value, StringComparison.Ordinal)) tc.ShaderValues.Value = written;
+                if (!string.Equals(written, tc.ShaderValues.Value, StringComparison.Ordinal)) tc.ShaderValues.Value = written;
             }
         }
 
@@ -978,7 +978,7 @@ namespace SkinRecolor
             else entries.Add(new PaletteConfigEntry { Texture = PaletteMath.CleanName(texture), Source = center, Target = new Color32(target.Value.r, target.Value.g, target.Value.b, 255) });
 
             string written = PaletteMath.Format(entries);
-            if (!String.Equals(written, tc.RegionMap.Value, StringComparison.Ordinal)) tc.RegionMap.Value = written;
+            if (!string.Equals(written, tc.RegionMap.Value, StringComparison.Ordinal)) tc.RegionMap.Value = written;
         }
 
         private void Swatch(Color c, float width)
@@ -1079,7 +1079,7 @@ namespace SkinRecolor
             GUILayout.BeginHorizontal();
             foreach (float preset in HuePresets)
             {
-                if (GUILayout.Button(String.Format("{0:0}°", preset), GUILayout.MinWidth(20f)))
+                if (GUILayout.Button(string.Format("{0:0}°", preset), GUILayout.MinWidth(20f)))
                     tc.Hue.Value = preset;
             }
             GUILayout.EndHorizontal();
@@ -1322,9 +1322,9 @@ namespace SkinRecolor
 
             // Only while unfocused: caret navigation and selection need the buffer untouched while typing. A pending edit the user never
             // committed is dropped too.
-            if (!state.Focused && !String.Equals(GUI.GetNameOfFocusedControl(), id, StringComparison.Ordinal))
+            if (!state.Focused && !string.Equals(GUI.GetNameOfFocusedControl(), id, StringComparison.Ordinal))
             {
-                if (state.Dirty || !String.Equals(state.Source, current, StringComparison.Ordinal))
+                if (state.Dirty || !string.Equals(state.Source, current, StringComparison.Ordinal))
                 {
                     state.Text = current;
                     state.Source = current;
@@ -1338,9 +1338,9 @@ namespace SkinRecolor
             GUI.SetNextControlName(id);
             string next = GUILayout.TextField(state.Text ?? string.Empty, maxLength, GUILayout.Width(width));
             GUI.color = prev;
-            state.Focused = String.Equals(GUI.GetNameOfFocusedControl(), id, StringComparison.Ordinal);
+            state.Focused = string.Equals(GUI.GetNameOfFocusedControl(), id, StringComparison.Ordinal);
 
-            if (!String.Equals(next, state.Text, StringComparison.Ordinal))
+            if (!string.Equals(next, state.Text, StringComparison.Ordinal))
             {
                 state.Text = next;
                 state.Dirty = true;
@@ -1408,7 +1408,7 @@ namespace SkinRecolor
                     plugin.SaveSoon();
                     GUIUtility.keyboardControl = 0;
                 }
-                bool confirming = String.Equals(confirmDelete, name, StringComparison.Ordinal) && Time.unscaledTime < confirmDeleteUntil;
+                bool confirming = string.Equals(confirmDelete, name, StringComparison.Ordinal) && Time.unscaledTime < confirmDeleteUntil;
                 if (GUILayout.Button(confirming ? "Sure?" : "Delete", GUILayout.Width(60f)))
                 {
                     if (confirming)
