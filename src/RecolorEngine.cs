@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Text;
-using BepInEx.Configuration;
-using HarmonyLib;
 using Pigeon.Movement;
 using UnityEngine;
 using UnityEngine.Rendering;

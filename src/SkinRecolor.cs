@@ -1,18 +1,11 @@
 using System;
 using System.Globalization;
 using System.Collections.Generic;
-using System.Reflection;
 using System.Text;
-using BepInEx;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using UnityEngine.Rendering;
-using UnityEngine.SceneManagement;
-using Unity.Netcode;
 using Pigeon.Movement;
 using Pigeon.Math;
-using HarmonyLib;
-using Steamworks;
 
 namespace SkinRecolor
 {

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
 using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.Rendering;
-using Unity.Netcode;
 using Object = UnityEngine.Object;
 
 namespace SkinRecolor
