@@ -412,7 +412,7 @@ namespace SkinRecolor
                 {
                     index++;
                     var p = en.Current as SkinUpgradeProperty;
-                    if (p == null) { kinds.Add(default(PropKind)); continue; }
+                    if (p == null) { kinds.Add(PropKind.Ignore); continue; }
                     int hueBefore = plan.HueCount;
                     string reason;
                     PropKind kind = Classify(p, 0, plan, out reason);
@@ -547,7 +547,7 @@ namespace SkinRecolor
                     if (index > plan.Kinds.Length) { error = "skin changed while checking it"; return false; }
                     var p = en.Current as SkinUpgradeProperty;
                     PropKind kind = plan.Kinds[index - 1];
-                    if (p == null || kind == default(PropKind) || kind == PropKind.Skip) continue;
+                    if (p == null || kind == PropKind.Ignore || kind == PropKind.Skip) continue;
 
                     var rng = new Pigeon.Math.Random(Upgrade.ModifyPropertySeed(seed, index));
                     switch (kind)

@@ -704,7 +704,7 @@ namespace SkinRecolor
                 return result;
             }
 
-            uint rng = unchecked((uint)(key.UpgradeId * 73856093 ^ key.Seed * 19349663 ^ key.TargetQ * 83492791 ^ unchecked((int)0x9E3779B9)));
+            uint rng = unchecked((uint)(key.UpgradeId * 73856093 ^ key.Seed * 19349663 ^ key.TargetQ * 83492791 ^ (int)0x9E3779B9));
             if (rng == 0u) rng = 0x01234567u;
             jobs.Add(new SearchJob { Key = key, Baseline = b, Target = target, Rng = rng, Gear = gear, Owner = owner, Result = result });
             return result;
